@@ -43,6 +43,7 @@ namespace AldeLix
             _serverUrl = $"http://localhost:{_serverPort}";
 
             InitializeComponent();
+            FullScreen.ZcFullScreen.Attach(this);
             CreateTrayIcon();
 
             // Wait until WPF has a real window handle before touching WebView2.
