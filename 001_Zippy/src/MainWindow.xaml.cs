@@ -522,7 +522,10 @@ namespace AldeLix
                         else if (action == "openBrowser" || action == "openExternal")
                         {
                             string url = msg.GetProperty("url").GetString() ?? "";
-                            if (!string.IsNullOrEmpty(url))
+                            // Only web links go to the shell, which would
+                            // otherwise launch a local path or any handler.
+                            if (Uri.TryCreate(url, UriKind.Absolute, out Uri? link) &&
+                                (link.Scheme == Uri.UriSchemeHttp || link.Scheme == Uri.UriSchemeHttps))
                             {
                                 Dispatcher.Invoke(() =>
                                 {
@@ -530,7 +533,7 @@ namespace AldeLix
                                     {
                                         Process.Start(new ProcessStartInfo
                                         {
-                                            FileName = url,
+                                            FileName = link.AbsoluteUri,
                                             UseShellExecute = true
                                         });
                                     }

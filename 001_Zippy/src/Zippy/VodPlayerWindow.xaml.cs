@@ -613,7 +613,9 @@ namespace AldeLix
 
         private void MediaPlayer_EndReached(object? sender, EventArgs e)
         {
-            Dispatcher.Invoke(() =>
+            // Queued, not waited on: Close() stops the player, which waits for
+            // this engine thread to return.
+            Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (_isClosing || PlaybackFailed)
                 {
@@ -624,7 +626,7 @@ namespace AldeLix
                 PlaybackEnded = IsGenuineCompletion(position, duration);
                 // Discard unfinished work only after reading Time/Length.
                 Close();
-            });
+            }));
         }
 
         private void MediaPlayer_Playing(object? sender, EventArgs e)
