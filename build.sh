@@ -21,7 +21,7 @@ cp "$tmp/package/bin/node.exe" "$out/app/server/node.exe"
 (cd "$out/app" && zip -qr "$out/app_files.zip" .)
 
 # 4. The installer: one file, the payload embedded as TorraTra.app_files.zip.
-dotnet publish 002_MelreVan/src/MelreVan/MelreVan.csproj -c Release -r win-x64 --self-contained true \
+dotnet publish src/TorraTra/TorraTra.csproj -c Release -r win-x64 --self-contained true \
   -p:PublishSingleFile=true -p:IncludeNativeLibrariesForSelfExtract=true \
   -p:AppFilesZip="$out/app_files.zip" -o "$out"
 
