@@ -419,8 +419,8 @@ namespace TorraTra
                 string currentProcessPath = Environment.ProcessPath ?? "";
 
                 // Kill AldeLix main window instances
-                var zippyProcesses = Process.GetProcessesByName("AldeLix");
-                foreach (var proc in zippyProcesses)
+                var appProcesses = Process.GetProcessesByName("AldeLix");
+                foreach (var proc in appProcesses)
                 {
                     try
                     {
