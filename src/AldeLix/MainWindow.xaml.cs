@@ -321,9 +321,8 @@ namespace AldeLix
             MainWebView.CoreWebView2.NewWindowRequested += (_, args) =>
             {
                 args.Handled = true;
-                var checkoutUrl = args.Uri;
 
-                if (Uri.TryCreate(checkoutUrl, UriKind.Absolute, out Uri? uri) &&
+                if (Uri.TryCreate(args.Uri, UriKind.Absolute, out Uri? uri) &&
                     uri.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase))
                 {
                     try
