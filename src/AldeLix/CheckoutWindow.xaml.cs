@@ -65,6 +65,7 @@ namespace AldeLix
                     RevealWebView();
                     if (!args.IsSuccess)
                     {
+                        watchdog.Stop();
                         StatusText.Text = $"Couldn't load checkout ({args.WebErrorStatus}). Close and try again.";
                         LoadingOverlay.Visibility = Visibility.Visible;
                         CheckoutWebView.Visibility = Visibility.Collapsed;
@@ -76,6 +77,7 @@ namespace AldeLix
             {
                 // Without WebView2 we cannot safely take card details inside the app.
                 // Do not open a browser - that would break the one-window rule.
+                watchdog.Stop();
                 StatusText.Text = "Couldn't open secure checkout. Please try again.";
             }
         }
