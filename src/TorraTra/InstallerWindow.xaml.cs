@@ -16,6 +16,7 @@ namespace TorraTra
         private bool _isAutoInstallMode = false;
         private string _installPath = "";
         private readonly string _defaultFolderName = "AldeLix";
+        private const string InstalledFilesListName = "installed-files.txt";
         private static readonly Uri WebView2BootstrapperUri = new Uri("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
 
         public InstallerWindow()
@@ -441,7 +442,7 @@ namespace TorraTra
                     try
                     {
                         string procPath = proc.MainModule?.FileName ?? "";
-                        if (!string.IsNullOrEmpty(procPath) && !string.IsNullOrEmpty(_installPath) && procPath.StartsWith(_installPath, StringComparison.OrdinalIgnoreCase))
+                        if (!string.IsNullOrEmpty(procPath) && !string.IsNullOrEmpty(_installPath) && procPath.StartsWith(System.IO.Path.TrimEndingDirectorySeparator(_installPath) + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         {
                             proc.Kill(true);
                         }
@@ -497,27 +498,39 @@ namespace TorraTra
             try
             {
                 var currentExeName = System.IO.Path.GetFileName(Environment.ProcessPath);
-                // Delete all files except the running Uninstall.exe process file
-                var files = Directory.GetFiles(_installPath);
+                // Only the files that the install extracted: the folder may hold files of the user's own
+                string installedFilesList = System.IO.Path.Combine(_installPath, InstalledFilesListName);
+                var installedFiles = new HashSet<string>(File.Exists(installedFilesList) ? File.ReadAllLines(installedFilesList) : Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+                // Delete those files except the running Uninstall.exe process file
+                var files = Directory.GetFiles(_installPath, "*", SearchOption.AllDirectories);
                 foreach (var file in files)
                 {
                     string fileName = System.IO.Path.GetFileName(file);
-                    if (!fileName.Equals(currentExeName, StringComparison.OrdinalIgnoreCase) &&
+                    if (installedFiles.Contains(System.IO.Path.GetRelativePath(_installPath, file)) &&
+                        !fileName.Equals(currentExeName, StringComparison.OrdinalIgnoreCase) &&
                         !fileName.Equals("Uninstall.exe", StringComparison.OrdinalIgnoreCase))
                     {
                         try { File.Delete(file); } catch { }
                     }
                 }
 
-                // Recursively delete sub directories
-                var dirs = Directory.GetDirectories(_installPath);
-                foreach (var dir in dirs)
+                try { File.Delete(installedFilesList); } catch { }
+
+                // Delete the sub directories that held installed files once they are empty, deepest first
+                var dirs = Directory.GetDirectories(_installPath, "*", SearchOption.AllDirectories);
+                foreach (var dir in dirs.OrderByDescending(dir => dir.Length))
                 {
-                    try { Directory.Delete(dir, true); } catch { }
+                    string dirPrefix = System.IO.Path.GetRelativePath(_installPath, dir) + System.IO.Path.DirectorySeparatorChar;
+                    if (installedFiles.Any(installed => installed.StartsWith(dirPrefix, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        try { Directory.Delete(dir, false); } catch { }
+                    }
                 }
 
-                // Trigger cmd block to self-delete Uninstall.exe and empty folder upon our exit
-                string cmdArgs = $"/c choice /t 1 /d y /n > nul & rmdir /s /q \"{_installPath}\"";
+                // Trigger cmd block to self-delete Uninstall.exe and the emptied folder once this process has exited
+                int processId = Environment.ProcessId;
+                string uninstallExePath = System.IO.Path.Combine(_installPath, "Uninstall.exe");
+                string cmdArgs = $"/c for /l %i in (0,0,1) do (tasklist /fi \"PID eq {processId}\" /nh | find \"{processId}\" > nul || (del /f /q \"{uninstallExePath}\" & rmdir \"{_installPath}\" & exit) & choice /t 1 /d y /n > nul)";
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = "cmd.exe",
@@ -570,6 +583,7 @@ namespace TorraTra
 
         private void ExtractZipWithRetries(string zipPath, string extractPath)
         {
+            var extractedFiles = new List<string>();
             using (ZipArchive archive = ZipFile.OpenRead(zipPath))
             {
                 foreach (var entry in archive.Entries)
@@ -598,6 +612,7 @@ namespace TorraTra
                             {
                                 entry.ExtractToFile(destinationPath, true);
                                 extracted = true;
+                                extractedFiles.Add(System.IO.Path.GetRelativePath(extractPath, destinationPath));
                             }
                             catch (IOException)
                             {
@@ -609,6 +624,9 @@ namespace TorraTra
                     }
                 }
             }
+
+            // The uninstaller deletes only the files listed here (an update adds its own to the list)
+            File.AppendAllLines(System.IO.Path.Combine(extractPath, InstalledFilesListName), extractedFiles);
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
