@@ -502,12 +502,11 @@ namespace TorraTra
                 string installedFilesList = System.IO.Path.Combine(_installPath, InstalledFilesListName);
                 var installedFiles = new HashSet<string>(File.Exists(installedFilesList) ? File.ReadAllLines(installedFilesList) : Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
                 // Delete those files except the running Uninstall.exe process file
-                var files = Directory.GetFiles(_installPath, "*", SearchOption.AllDirectories);
-                foreach (var file in files)
+                foreach (var installed in installedFiles)
                 {
+                    string file = System.IO.Path.Combine(_installPath, installed);
                     string fileName = System.IO.Path.GetFileName(file);
-                    if (installedFiles.Contains(System.IO.Path.GetRelativePath(_installPath, file)) &&
-                        !fileName.Equals(currentExeName, StringComparison.OrdinalIgnoreCase) &&
+                    if (!fileName.Equals(currentExeName, StringComparison.OrdinalIgnoreCase) &&
                         !fileName.Equals("Uninstall.exe", StringComparison.OrdinalIgnoreCase))
                     {
                         try { File.Delete(file); } catch { }
@@ -517,14 +516,17 @@ namespace TorraTra
                 try { File.Delete(installedFilesList); } catch { }
 
                 // Delete the sub directories that held installed files once they are empty, deepest first
-                var dirs = Directory.GetDirectories(_installPath, "*", SearchOption.AllDirectories);
+                var dirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var installed in installedFiles)
+                {
+                    for (string? dir = System.IO.Path.GetDirectoryName(installed); !string.IsNullOrEmpty(dir); dir = System.IO.Path.GetDirectoryName(dir))
+                    {
+                        dirs.Add(dir);
+                    }
+                }
                 foreach (var dir in dirs.OrderByDescending(dir => dir.Length))
                 {
-                    string dirPrefix = System.IO.Path.GetRelativePath(_installPath, dir) + System.IO.Path.DirectorySeparatorChar;
-                    if (installedFiles.Any(installed => installed.StartsWith(dirPrefix, StringComparison.OrdinalIgnoreCase)))
-                    {
-                        try { Directory.Delete(dir, false); } catch { }
-                    }
+                    try { Directory.Delete(System.IO.Path.Combine(_installPath, dir), false); } catch { }
                 }
 
                 // Trigger cmd block to self-delete Uninstall.exe and the emptied folder once this process has exited
